@@ -250,11 +250,11 @@ namespace CSVSensor
                 PrintError(e.Message);
             }
             
-            // CRLF is folded to CR before splitting so that no empty fragments appear between the
-            // two characters; empty lines are dropped anyway.
+            // Lines end in CRLF on Windows and in LF elsewhere: CRLF is folded to CR, then the text
+            // is split on CR and LF; empty lines are dropped.
             return results[0].ToString()
                 .Replace("\r\n", "\r")
-                .Split(new char[] { '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                .Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         private static SecureString createPassword(string strPassword)
