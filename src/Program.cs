@@ -184,11 +184,12 @@ namespace CSVSensor
         {
             //Server, used to identify target cluster
             string server = Config.Instance["Server"] as string;
-            server = escapeForPowershell(server);
+            // Without a server, the cmdlet gets no name and every shared volume is searched.
+            server = server == null ? "" : @"""" + escapeForPowershell(server) + @"""";
             string instance = escapeForPowershell(Config.Instance["Instance"]?.ToString() ?? "");
 
             string[] results = runRequest("Import-Module FailoverClusters;" +
-                @"Get-ClusterSharedVolume """ + server + @""" | select -Expand SharedVolumeInfo | " +
+                @"Get-ClusterSharedVolume " + server + @" | select -Expand SharedVolumeInfo | " +
                 @"Where-Object {$_.FriendlyVolumeName -eq """ + instance + @"""} | select -Expand Partition | fl Size, FreeSpace");
             Console.OutputEncoding = Encoding.UTF8;
             if(results.Count() == 0)

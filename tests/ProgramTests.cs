@@ -92,6 +92,9 @@ namespace CSVSensor.Tests
             Assert.Equal(0, exitCode);
             Assert.Equal(new[] { "0 25.5 1", "1 25500000000", "2 100000000000" }, results(output));
             Assert.Equal("Ok", XDocument.Parse(output).Root.Element("text").Value);
+            // Without -serv, every shared volume is searched for the instance.
+            Assert.Equal(new[] { "0 10 1", "1 1", "2 10" }, results(run("Cluster Disk 1,C:\\ClusterStorage\\Volume1,100,25\nCluster Disk 2,C:\\ClusterStorage\\Volume2,10,1\n",
+                null, "-act", "GetData", "-inst", "C:\\ClusterStorage\\Volume2").output));
         }
 
         [Fact]
