@@ -114,8 +114,7 @@ namespace CSVSensor
                 // intact; a value that itself contains " : " gives more than two parts and is
                 // treated as a non-key line.
                 string[] resSplit = result.Split(new string[] { " : " }, StringSplitOptions.RemoveEmptyEntries);
-                resSplit = resSplit.Where(c => true)
-                                    .Select(c => c.Trim())
+                resSplit = resSplit.Select(c => c.Trim())
                                     .ToArray();
                 //incorrect split length 
                 if (resSplit.Length != 2)
