@@ -170,12 +170,12 @@ namespace CSVSensor
             prtg.Print();
         }
 
-        private static string escapeForPowershell(string server)
+        private static string escapeForPowershell(string value)
         {
             // Backtick goes first so the escapes added afterwards are not doubled. Dollar,
             // straight and typographic double quotes and braces are escaped because the value is
             // placed inside a double-quoted PowerShell string within a script block.
-            return server.Replace("`", "``").Replace("$", "`$").Replace("\"", "`\"").Replace("\u201C", "`\u201C").Replace("\u201D", "`\u201D").Replace("\u201E", "`\u201E")
+            return value.Replace("`", "``").Replace("$", "`$").Replace("\"", "`\"").Replace("\u201C", "`\u201C").Replace("\u201D", "`\u201D").Replace("\u201E", "`\u201E")
                 .Replace("}", "`}").Replace("{", "`{");
         }
 
